@@ -78,8 +78,8 @@ internal static class NetworkPrefabCompat
                 try { prefabRef = getRef.Invoke(null, new object[] { prefabId }); }
                 catch { prefabRef = null; }
             }
-            // If the ID does not resolve, the cached prefab is registered and the lookup tried a
-            // second time, so an ID missed the first time can still spawn.
+            // If the ID does not resolve, the cached prefab is registered and looked up again by the
+            // name it is registered under, so an ID missed the first time can still spawn.
             if (prefabRef == null)
             {
                 GameObject? cached = Find(prefabId);
@@ -88,7 +88,7 @@ internal static class NetworkPrefabCompat
                     TryRegisterModern(cached);
                     if (getRef != null)
                     {
-                        try { prefabRef = getRef.Invoke(null, new object[] { prefabId }); }
+                        try { prefabRef = getRef.Invoke(null, new object[] { cached.name }); }
                         catch { prefabRef = null; }
                     }
                 }

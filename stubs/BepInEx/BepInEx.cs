@@ -107,8 +107,9 @@ namespace BepInEx.Configuration
 
             data.Sections.AddSection(section);
             string text = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
-            data[section].AddKey(key, defaultValue is bool ? text.ToLowerInvariant() : text);
-            data[section].GetKeyData(key).Comments = new List<string> { " " + description, " Default value: " + defaultValue };
+            if (defaultValue is bool) text = text.ToLowerInvariant();
+            data[section].AddKey(key, text);
+            data[section].GetKeyData(key).Comments = new List<string> { " " + description, " Default value: " + text };
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             _parser.WriteFile(ConfigFilePath, data);
             return new ConfigEntry<T>(defaultValue);
