@@ -32,8 +32,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => _id;
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         // A destroyed object compares equal to null, as in Unity.
         public static bool operator ==(Object a, Object b)
         {
