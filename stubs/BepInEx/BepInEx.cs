@@ -81,10 +81,11 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly FileIniDataParser _parser = new FileIniDataParser();
+        private readonly string _path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
+            _path = configPath;
             _parser.Parser.Configuration.CommentString = "#";
             if (saveOnInit && !File.Exists(configPath))
             {
@@ -93,11 +94,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            IniData data = File.Exists(ConfigFilePath) ? _parser.ReadFile(ConfigFilePath) : new IniData();
+            IniData data = File.Exists(_path) ? _parser.ReadFile(_path) : new IniData();
             string stored = data[section][key];
             if (stored != null)
                 return new ConfigEntry<T>((T)Convert.ChangeType(stored, typeof(T), CultureInfo.InvariantCulture));
@@ -107,8 +106,8 @@ namespace BepInEx.Configuration
             if (defaultValue is bool) text = text.ToLowerInvariant();
             data[section].AddKey(key, text);
             data[section].GetKeyData(key).Comments = new List<string> { " " + description, " Default value: " + text };
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            _parser.WriteFile(ConfigFilePath, data);
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            _parser.WriteFile(_path, data);
             return new ConfigEntry<T>(defaultValue);
         }
     }
@@ -134,12 +133,12 @@ namespace BepInEx.Logging
     // One line per message on the console: "[Level:Source] message".
     public class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
 
@@ -149,6 +148,6 @@ namespace BepInEx.Logging
 
         public void LogDebug(object data) => Write("Debug", data);
 
-        private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+        private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + _sourceName + "] " + data);
     }
 }

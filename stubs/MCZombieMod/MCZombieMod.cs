@@ -80,10 +80,8 @@ namespace MCZombieMod
     {
         public MCZombieConfig(ConfigFile cfg)
         {
-            RottenFleshEnabled = cfg.Bind("Items", "Rotten Flesh", true, "Zombies drop Rotten Flesh.");
+            cfg.Bind("Items", "Rotten Flesh", true, "Zombies drop Rotten Flesh.");
         }
-
-        public ConfigEntry<bool> RottenFleshEnabled { get; }
     }
 }
 

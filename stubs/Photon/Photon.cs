@@ -21,9 +21,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
