@@ -96,11 +96,13 @@ namespace MCZombieCompat.Tests
             RottenFleshValuable flesh = Flesh();
             int eaten = Host.Count(Host.Log, "Local Player ate");
             flesh.EatFlesh(_player.gameObject);
+            float sickUntil = Sickness("_sickUntil");
+            Assert.Equal(Time.time + 45f, sickUntil, 3);
+            EngineHost.Run(2f);
             flesh.EatFlesh(_player.gameObject);
             Assert.Equal(eaten + 1, Host.Count(Host.Log, "Local Player ate"));
-            Assert.Equal(Time.time + 45f, Sickness("_sickUntil"), 3);
+            Assert.Equal(sickUntil, Sickness("_sickUntil"));
 
-            EngineHost.Run(2f);
             float nextPuke = Sickness("_nextPukeAt");
             int started = Host.Count(Host.Log, "local player is sick");
             Flesh().EatFlesh(_player.gameObject);
@@ -109,6 +111,11 @@ namespace MCZombieCompat.Tests
             Assert.Equal(Time.time + 45f, Sickness("_sickUntil"), 3);
             EngineHost.Run(44f);
             Assert.True(Sickness("_sickUntil") > 0f);
+
+            EngineHost.Run(2f);
+            flesh.EatFlesh(_player.gameObject);
+            Assert.True(Sickness("_sickUntil") < 0f);
+            Assert.Equal(started, Host.Count(Host.Log, "local player is sick"));
         }
 
         [Fact]

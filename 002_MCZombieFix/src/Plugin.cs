@@ -224,12 +224,13 @@ namespace MCZombieFix
         }
 
         /// <summary>
-        /// Harmony's postfix runs even when the prefix skipped the original, so a repeated eat can
-        /// still reach this method and restart the sickness timer. Only the local player's own
+        /// Harmony's postfix runs even when the prefix skipped the original, so __runOriginal keeps
+        /// a repeated eat from starting or extending the sickness. Only the local player's own
         /// avatar starts sickness here; other clients learn of it through the puke event.
         /// </summary>
-        private static void EatFleshPostfix(GameObject player)
+        private static void EatFleshPostfix(GameObject player, bool __runOriginal)
         {
+            if (!__runOriginal) return;
             if (Plugin.FleshSicknessEffect == null || !Plugin.FleshSicknessEffect.Value) return;
             if (_instance == null) return;
 
