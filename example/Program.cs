@@ -14,9 +14,9 @@ using UnityEngine;
 string levelName = args.Length > 0 ? args[0] : "Level - Minecraft Village";
 float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 30f;
 
-// Game folder: plugins, config, the loader's core folder and the game's managed folder.
+// Game folder: plugins (fresh each start), config (kept between starts), the loader's core folder and the game's managed folder.
 string game = Path.Combine(AppContext.BaseDirectory, "game");
-if (Directory.Exists(game)) Directory.Delete(game, true);
+if (Directory.Exists(Path.Combine(game, "BepInEx", "plugins"))) Directory.Delete(Path.Combine(game, "BepInEx", "plugins"), true);
 Paths.PluginPath = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
 Paths.ConfigPath = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config")).FullName;
 Paths.BepInExAssemblyDirectory = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "core")).FullName;
@@ -24,9 +24,9 @@ Paths.ManagedPath = Directory.CreateDirectory(Path.Combine(game, "REPO_Data", "M
 foreach (string plugin in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "plugins"), "*.dll"))
     File.Copy(plugin, Path.Combine(Paths.PluginPath, Path.GetFileName(plugin)));
 foreach (string core in new[] { "BepInEx", "0Harmony", "Mono.Cecil" })
-    File.Copy(Path.Combine(AppContext.BaseDirectory, core + ".dll"), Path.Combine(Paths.BepInExAssemblyDirectory, core + ".dll"));
+    File.Copy(Path.Combine(AppContext.BaseDirectory, core + ".dll"), Path.Combine(Paths.BepInExAssemblyDirectory, core + ".dll"), true);
 foreach (string managed in new[] { "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking" })
-    File.Copy(Path.Combine(AppContext.BaseDirectory, managed + ".dll"), Path.Combine(Paths.ManagedPath, managed + ".dll"));
+    File.Copy(Path.Combine(AppContext.BaseDirectory, managed + ".dll"), Path.Combine(Paths.ManagedPath, managed + ".dll"), true);
 
 // Preloader: patchers run before any plugin assembly is loaded.
 Patcher.Initialize();
