@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using Mono.Cecil;
@@ -52,6 +53,11 @@ namespace MCZombieCompat.Tests
                 Instruction.Create(OpCodes.Call, Old(typeof(Valuables), "SpawnValuable", go, false, T(typeof(ValuableObject)), v3, rot)));
             Add("Register", none, new[] { go }, Instruction.Create(OpCodes.Call, Old(typeof(NetworkPrefabs), "RegisterNetworkPrefab", none, false, go)));
             Add("Warp", none, new[] { T(typeof(EnemyNavMeshAgent)), v3 }, Instruction.Create(OpCodes.Callvirt, Old(typeof(EnemyNavMeshAgent), "Warp", none, true, v3)));
+            // A short branch over a Warp call site, 127 bytes before the rewrite adds its Boolean.
+            Instruction skipped = Instruction.Create(OpCodes.Pop);
+            Add("WarpIf", none, new[] { T(typeof(EnemyNavMeshAgent)), v3, module.TypeSystem.Boolean }, new[] { Instruction.Create(OpCodes.Brfalse_S, skipped),
+                Instruction.Create(OpCodes.Callvirt, Old(typeof(EnemyNavMeshAgent), "Warp", none, true, v3)), Instruction.Create(OpCodes.Ldarg_0), Instruction.Create(OpCodes.Ldarg_1) }
+                .Concat(Enumerable.Range(0, 120).Select(_ => Instruction.Create(OpCodes.Nop))).Concat(new[] { skipped, Instruction.Create(OpCodes.Pop) }).ToArray());
             Add("Release", none, new[] { T(typeof(PhysGrabber)), module.TypeSystem.Single }, Instruction.Create(OpCodes.Callvirt, Old(typeof(PhysGrabber), "ReleaseObject", none, true, module.TypeSystem.Single)));
             Add("CameraOf", T(typeof(Transform)), new[] { T(typeof(PlayerAvatar)) }, Instruction.Create(OpCodes.Ldfld, new FieldReference("localCameraTransform", T(typeof(Transform)), T(typeof(PlayerAvatar)))));
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "Mods")).FullName, fileName);
@@ -71,7 +77,7 @@ namespace MCZombieCompat.Tests
 
             Patcher.Initialize();
 
-            Assert.Contains("MCZombieMod.dll: 6 legacy call site(s) rewritten (backup: MCZombieMod.dll.ctbak).", Host.Log);
+            Assert.Contains("MCZombieMod.dll: 7 legacy call site(s) rewritten (backup: MCZombieMod.dll.ctbak).", Host.Log);
             Assert.Equal(original, File.ReadAllBytes(path + ".ctbak"));
             Type calls = Load(path);
 
@@ -89,6 +95,9 @@ namespace MCZombieCompat.Tests
             agent.Agent = agent.gameObject.AddComponent<NavMeshAgent>();
             Call(calls, "Warp", agent, new Vector3(7f, 0f, 0f));
             Assert.Equal(7f, agent.transform.position.x);
+            Call(calls, "WarpIf", agent, new Vector3(8f, 0f, 0f), false);
+            Call(calls, "WarpIf", agent, new Vector3(9f, 0f, 0f), true);
+            Assert.Equal(9f, agent.transform.position.x);
 
             PhysGrabber grabber = new GameObject("Grabber").AddComponent<PhysGrabber>();
             grabber.grabbedPhysGrabObject = new GameObject("Held").AddComponent<PhysGrabObject>();

@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Logging;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 namespace SelteVik.MCZombieCompat
 {
@@ -300,7 +301,9 @@ namespace SelteVik.MCZombieCompat
         {
             // The original instruction object is reused rather than removed, so branch targets and
             // exception-handler boundaries that point at it keep pointing at the start of the
-            // replacement sequence.
+            // replacement sequence. Short branches are widened first and shortened again after, so
+            // the inserted bytes cannot push a branch offset out of its short range.
+            il.Body.SimplifyMacros();
             ins.OpCode = replacement[0].OpCode;
             ins.Operand = replacement[0].Operand;
             Instruction previous = ins;
@@ -309,6 +312,7 @@ namespace SelteVik.MCZombieCompat
                 il.InsertAfter(previous, replacement[i]);
                 previous = replacement[i];
             }
+            il.Body.OptimizeMacros();
         }
 
         private bool RedirectToShim(ILProcessor il, Instruction ins, string shimName)
