@@ -11,6 +11,10 @@ namespace MCZombieCompat.Tests
         private static int _levels;
         private EnemyDirector _director;
 
+        // Another mod's type, in an assembly loaded before the game's, with the simple name of the
+        // game's EnemyParent: the guarantee still finds the game's enemies.
+        private static class OtherMod { internal sealed class EnemyParent { } }
+
         public MinecraftGuaranteeTests()
         {
             Host.NewScene();

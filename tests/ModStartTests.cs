@@ -12,6 +12,10 @@ namespace MCZombieCompat.Tests
     {
         public ModStartTests() => Host.NewScene();
 
+        // Another mod's type, in an assembly loaded before the game's, with the simple name of the
+        // game's EnemySetup: the mod's start still finds the game's own type.
+        private static class OtherMod { internal sealed class EnemySetup { } }
+
         private static EnemySetup Recorded
         {
             get => (EnemySetup)Host.Internal("MCZombieFix.EnemyRegistration", "LastMCZombieSetup");

@@ -496,13 +496,13 @@ internal static class MCZombieAwakeCompat
 
     private static Type? FindLoadedType(string simpleOrFullName)
     {
+        // An exact full-name match in any loaded assembly is tried first, then the first type whose
+        // simple name matches in any loaded assembly.
+        Type? direct = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(simpleOrFullName, throwOnError: false)).FirstOrDefault(t => t != null);
+        if (direct != null) return direct;
+
         foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
         {
-            // An exact full-name match is tried first, then the first type whose simple name
-            // matches in any loaded assembly.
-            Type? direct = asm.GetType(simpleOrFullName, throwOnError: false);
-            if (direct != null) return direct;
-
             // GetTypes can throw for assemblies whose types do not all load; such assemblies are
             // skipped.
             try

@@ -537,15 +537,15 @@ internal static class MinecraftSpawnGuarantee
     }
 
     /// <summary>
-    /// Tries an exact full-name lookup in each assembly first, then a match on the simple name;
+    /// Tries an exact full-name lookup in every assembly first, then a match on the simple name;
     /// assemblies whose types cannot be listed are skipped.
     /// </summary>
     private static Type? FindLoadedType(string simpleOrFullName)
     {
+        Type? type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(simpleOrFullName, false)).FirstOrDefault(t => t != null);
+        if (type != null) return type;
         foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
         {
-            Type? type = asm.GetType(simpleOrFullName, false);
-            if (type != null) return type;
             try
             {
                 Type? found = asm.GetTypes().FirstOrDefault(t => t.Name == simpleOrFullName);
