@@ -96,6 +96,7 @@ namespace MCZombieCompat.Tests
             Call(calls, "Warp", agent, new Vector3(7f, 0f, 0f));
             Assert.Equal(7f, agent.transform.position.x);
             Call(calls, "WarpIf", agent, new Vector3(8f, 0f, 0f), false);
+            Assert.Equal(7f, agent.transform.position.x);
             Call(calls, "WarpIf", agent, new Vector3(9f, 0f, 0f), true);
             Assert.Equal(9f, agent.transform.position.x);
 
