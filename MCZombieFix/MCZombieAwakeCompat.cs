@@ -217,11 +217,11 @@ internal static class MCZombieAwakeCompat
 
         // When nothing matches, every field and property is logged so the layout of the type can
         // be read from the log.
-        string staticFieldNames = string.Join(" | ", pluginType.GetFields(staticFlags | BindingFlags.Instance).Select(f => (f.IsStatic ? "static " : "instance ") + f.FieldType.FullName + " " + f.Name).ToArray());
-        string staticPropertyNames = string.Join(" | ", pluginType.GetProperties(staticFlags | BindingFlags.Instance).Select(p => p.PropertyType.FullName + " " + p.Name + " [write=" + p.CanWrite + "]").ToArray());
+        string fieldNames = string.Join(" | ", pluginType.GetFields(staticFlags | BindingFlags.Instance).Select(f => (f.IsStatic ? "static " : "instance ") + f.FieldType.FullName + " " + f.Name).ToArray());
+        string propertyNames = string.Join(" | ", pluginType.GetProperties(staticFlags | BindingFlags.Instance).Select(p => p.PropertyType.FullName + " " + p.Name + " [write=" + p.CanWrite + "]").ToArray());
 
-        Plugin.Log.LogWarning("MCZombie storage diagnostics | fields: " + staticFieldNames);
-        Plugin.Log.LogWarning("MCZombie storage diagnostics | properties: " + staticPropertyNames);
+        Plugin.Log.LogWarning("MCZombie storage diagnostics | fields: " + fieldNames);
+        Plugin.Log.LogWarning("MCZombie storage diagnostics | properties: " + propertyNames);
 
         return false;
     }

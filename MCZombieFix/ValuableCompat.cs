@@ -355,12 +355,12 @@ namespace MCZombieFix
         {
             try
             {
-                var pn = Type.GetType("Photon.Pun.PhotonNetwork, PhotonUnityNetworking");
-                if (pn == null) return true;
-                var inRoom = pn.GetProperty("InRoom", BindingFlags.Public | BindingFlags.Static);
+                var photon = Type.GetType("Photon.Pun.PhotonNetwork, PhotonUnityNetworking");
+                if (photon == null) return true;
+                var inRoom = photon.GetProperty("InRoom", BindingFlags.Public | BindingFlags.Static);
                 if (inRoom != null && Convert.ToBoolean(inRoom.GetValue(null, null)))
                 {
-                    var master = pn.GetProperty("IsMasterClient", BindingFlags.Public | BindingFlags.Static);
+                    var master = photon.GetProperty("IsMasterClient", BindingFlags.Public | BindingFlags.Static);
                     return master != null && Convert.ToBoolean(master.GetValue(null, null));
                 }
                 return true;

@@ -227,10 +227,9 @@ namespace SelteVik.MCZombieCompat
                 if (warp == null) return false;
                 // The original opcode (call or callvirt) is kept so dispatch on the instance is
                 // unchanged.
-                Instruction doInitialFix = il.Create(ins.OpCode, warp);
                 ReplaceWith(il, ins,
                     il.Create(OpCodes.Ldc_I4_0), // extra Boolean argument: false
-                    doInitialFix);
+                    il.Create(ins.OpCode, warp));
                 return true;
             }
             // PhysGrabber.ReleaseObject(Single) no longer exists; the overload takes an Int32
