@@ -45,7 +45,7 @@ namespace MCZombieFix
                 {
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     {
-                        var fieldType = field.FieldType ?? typeof(void);
+                        var fieldType = field.FieldType;
                         if (fieldType.FullName != "UnityEngine.AI.NavMeshAgent")
                             continue;
 

@@ -75,7 +75,7 @@ internal static class LegacyEnemyLookupCompat
 
         // The setup recorded at registration wins; scanning REPOLib's lists is only the fallback
         // when none was recorded.
-        EnemySetup? legacyResult = MCZombieFix.EnemyRegistration.LastMCZombieSetup as EnemySetup;
+        EnemySetup? legacyResult = EnemyRegistration.LastMCZombieSetup as EnemySetup;
         if (legacyResult == null)
         {
             legacyResult = TryFindModernMCZombieSetup();

@@ -56,8 +56,7 @@ internal static class MCZombieAwakeCompat
         {
             // Reflection failures arrive wrapped in TargetInvocationException, and unwrapping logs
             // the real cause.
-            Exception inner = Unwrap(ex);
-            Plugin.Log.LogError("MCZombie compatible Awake failed: " + inner);
+            Plugin.Log.LogError("MCZombie compatible Awake failed: " + Unwrap(ex));
             return false;
         }
     }
@@ -386,7 +385,7 @@ internal static class MCZombieAwakeCompat
             // that were registered.
             if (raw == null) continue;
 
-            MCZombieFix.EnemyRegistration.RegisterEnemy(raw);
+            EnemyRegistration.RegisterEnemy(raw);
             registered++;
         }
 
@@ -407,9 +406,7 @@ internal static class MCZombieAwakeCompat
     private static void SetupOriginalHarmony(object instance, Type pluginType)
     {
         Harmony original = new Harmony("MCZombieMod.compat.original");
-        bool ok = SetMember(instance, pluginType, "Harmony", original);
-
-        if (!ok)
+        if (!SetMember(instance, pluginType, "Harmony", original))
         {
             Plugin.Log.LogWarning("MCZombie Harmony member not found; Patch() will still be attempted.");
         }

@@ -237,7 +237,7 @@ internal static class MinecraftSpawnGuarantee
             var result = spawnMethod.Invoke(null, new object[] { setup, position, rotation, false });
             // A list result counts as success only when it has at least one non-null entry; an
             // empty list means nothing spawned.
-            if (result is System.Collections.IEnumerable enumerable)
+            if (result is IEnumerable enumerable)
             {
                 foreach (var item in enumerable)
                 {
@@ -355,7 +355,7 @@ internal static class MinecraftSpawnGuarantee
             if (director == null) return;
 
             object? listObj = GetMemberValue(director, "enemiesSpawned");
-            if (listObj is System.Collections.IList list && list.Contains(parent))
+            if (listObj is IList list && list.Contains(parent))
                 list.Remove(parent);
         }
         catch (Exception ex)
@@ -478,8 +478,7 @@ internal static class MinecraftSpawnGuarantee
                 if (isLocal is bool flag && flag) return avatar.transform;
             }
 
-            UnityEngine.Object firstObj = objs[0];
-            Component? first = firstObj as Component;
+            Component? first = objs[0] as Component;
             return first != null ? first.transform : null;
         }
         catch { return null; }
@@ -591,7 +590,7 @@ internal static class MinecraftSpawnGuarantee
     {
         try
         {
-            LevelPoint best = null!;
+            LevelPoint? best = null;
             float bestDistance = float.MaxValue;
             foreach (LevelPoint point in SemiFunc.LevelPointsGetAll())
             {

@@ -85,7 +85,7 @@ namespace MCZombieFix
                 // Matched by simple assembly name, ignoring case; the first match wins if several
                 // are loaded.
                 Assembly paintedUtils = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a =>
-                    string.Equals(a.GetName().Name, "PaintedUtils", System.StringComparison.OrdinalIgnoreCase));
+                    string.Equals(a.GetName().Name, "PaintedUtils", StringComparison.OrdinalIgnoreCase));
                 if (paintedUtils == null)
                 {
                     Logger.LogWarning("PaintedUtils assembly not loaded yet.");
@@ -110,7 +110,7 @@ namespace MCZombieFix
                 _harmony.Patch(target, prefix: new HarmonyMethod(skip));
                 Logger.LogInfo("PaintedUtils legacy PatchAll guarded for REPOLib 4.");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogError("Failed to install PaintedUtils compatibility guard: " + ex);
             }
@@ -124,7 +124,7 @@ namespace MCZombieFix
                 // log and skip.
                 Assembly mcZombieAssembly = AppDomain.CurrentDomain
                     .GetAssemblies()
-                    .FirstOrDefault(a => string.Equals(a.GetName().Name, "MCZombieMod", System.StringComparison.OrdinalIgnoreCase));
+                    .FirstOrDefault(a => string.Equals(a.GetName().Name, "MCZombieMod", StringComparison.OrdinalIgnoreCase));
 
                 if (mcZombieAssembly == null)
                 {
@@ -154,7 +154,7 @@ namespace MCZombieFix
 
                 Logger.LogInfo("MCZombieMod.Awake compatibility patch installed BEFORE MCZombie startup.");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogError("Failed to install MCZombie compatibility patch: " + ex);
             }
