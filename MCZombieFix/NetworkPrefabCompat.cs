@@ -165,10 +165,9 @@ internal static class NetworkPrefabCompat
     private static string Normalize(string? value)
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
-        string normalized = value!.Trim();
-        // 7 is the length of "(Clone)"; after trimming, only letters and digits are kept, in lower
-        // case.
-        if (normalized.EndsWith("(Clone)", StringComparison.OrdinalIgnoreCase)) normalized = normalized.Substring(0, normalized.Length - 7).Trim();
+        string normalized = value.Trim();
+        // After trimming, only letters and digits are kept, in lower case.
+        if (normalized.EndsWith("(Clone)", StringComparison.OrdinalIgnoreCase)) normalized = normalized.Substring(0, normalized.Length - "(Clone)".Length).Trim();
         return new string(normalized.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
     }
 }

@@ -181,15 +181,14 @@ namespace MCZombieFix
         }
 
         /// <summary>
-        /// Example: " Gold-Bar (Clone) " becomes "goldbar"; the suffix "(Clone)" is 7 characters
-        /// long.
+        /// Example: " Gold-Bar (Clone) " becomes "goldbar".
         /// </summary>
         private static string NormalizeName(string value)
         {
             if (string.IsNullOrEmpty(value)) return string.Empty;
             var trimmed = value.Trim();
             if (trimmed.EndsWith("(Clone)", StringComparison.OrdinalIgnoreCase))
-                trimmed = trimmed.Substring(0, trimmed.Length - 7).Trim();
+                trimmed = trimmed.Substring(0, trimmed.Length - "(Clone)".Length).Trim();
             return new string(trimmed.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
         }
 
