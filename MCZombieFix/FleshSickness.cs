@@ -199,7 +199,7 @@ namespace MCZombieFix
             {
                 if (existing == null || existing.gameObject.scene.IsValid()) continue;
                 var particles = existing.BaseParticlesTransform;
-                if (particles != null && !particles.IsChildOf(existing.transform)) continue; // nunca clona o shared
+                if (particles != null && !particles.IsChildOf(existing.transform)) continue; // never clone shared particles
                 _pukeTemplate = existing.gameObject;
                 Plugin.Log.LogInfo("Rotten Flesh: puke effect template found: " + _pukeTemplate.name);
                 return _pukeTemplate;

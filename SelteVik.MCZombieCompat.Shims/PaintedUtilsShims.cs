@@ -82,8 +82,8 @@ namespace SelteVik.MCZombieCompat.Shims
 
         /// <summary>
         /// Legacy: Any mod's call to NetworkPrefabs.RegisterNetworkPrefab(obj)
-        /// Modern version is static void RegisterNetworkPrefab(GameObject prefab) -- same signature.
-        /// This shim redirects calls.
+        /// Modern: NetworkPrefabs.RegisterNetworkPrefab(GameObject prefab) returns the PrefabRef.
+        /// This shim keeps the legacy void signature and drops the result.
         /// </summary>
         public static void RegisterNetworkPrefab(GameObject prefab)
         {
